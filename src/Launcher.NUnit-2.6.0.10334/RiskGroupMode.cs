@@ -1,0 +1,14 @@
+using System;
+
+namespace JetBrains.TeamCity.NUnitLauncher
+{
+  [Flags]
+  [Serializable]
+  public enum RiskGroupMode
+  {
+    RECENTLY_FAILED = 0,
+    NEW_AND_MODIFIED = 1,
+    RECENTLY_FAILED_AND_NEW_AND_MODIFIED = 2,
+    DISABLED = 3
+  }
+}
