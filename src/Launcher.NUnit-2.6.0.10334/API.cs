@@ -48,6 +48,7 @@ namespace JetBrains.TeamCity.NUnitLauncher
   {
     Success,
     Failed,
-    Ignored
+    Ignored,
+    Error
   }
 }

@@ -60,7 +60,7 @@ namespace JetBrains.TeamCity.NUnitLauncher
       if (info != null && !info.IsEmpty)
         testFilter = new AndFilter(new StrategyFilter(info), testFilter);
 
-      return runner.Run(logger, testFilter);
+      return runner.Run(logger, testFilter, false, LoggingThreshold.Off);
     }
 
     [NotNull]
@@ -69,19 +69,19 @@ namespace JetBrains.TeamCity.NUnitLauncher
       if (results.Length <= 1)
         return results;
 
-      var firstSuiteResult = results[0] as TestSuiteResult;
+      var firstSuiteResult = results[0];
       if (firstSuiteResult == null)
         return results;
 
       var rootTestInfo = firstSuiteResult.Test as TestInfo;
 
       var rootSuite = rootTestInfo != null
-        ? new TestSuiteResult(rootTestInfo, firstSuiteResult.Name)
-        : new TestSuiteResult(firstSuiteResult.Name);
+        ? new TestResult(rootTestInfo)
+        : new TestResult(firstSuiteResult.Test);
       foreach (var result in results)
       {
-        var suite = result as TestSuiteResult;
-        if (suite != null)
+        var suite = result;
+        if (suite.HasResults)
         {
           foreach (TestResult suiteResult in suite.Results)
             rootSuite.AddResult(suiteResult);            
@@ -200,7 +200,7 @@ namespace JetBrains.TeamCity.NUnitLauncher
 
       var assemblyResolver = new AssemblyResolver();
       foreach (string addin in addins)
-        assemblyResolver.AddPaths(Path.GetDirectoryName(addin));
+        assemblyResolver.AddDirectory(Path.GetDirectoryName(addin));
 
       foreach (var addin in addins)
       {

@@ -37,9 +37,7 @@ namespace JetBrains.TeamCity.NUnitLauncher
       LOG.DebugFormat("Tmp file: {0}", xmlResultFile);
       try
       {
-        XmlResultVisitor resultVisitor = new XmlResultVisitor(xmlResultFile, result);
-        result.Accept(resultVisitor);
-        resultVisitor.Write();
+        new XmlResultWriter(xmlResultFile).SaveTestResult(result);
         
         if (formatters != null)
         {
@@ -139,7 +137,7 @@ namespace JetBrains.TeamCity.NUnitLauncher
       XmlTextReader xsltReader;
       if (test.XsltFile == null)
       {
-        Assembly assembly = Assembly.GetAssembly(typeof(XmlResultVisitor));
+        Assembly assembly = Assembly.GetAssembly(typeof(XmlResultWriter));
         ResourceManager rm = new ResourceManager("NUnit.Util.Transform", assembly);
         string s = (string) rm.GetObject("Summary.xslt", CultureInfo.InvariantCulture);
         xsltReader = new XmlTextReader(new StringReader(s));

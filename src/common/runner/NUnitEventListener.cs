@@ -20,15 +20,15 @@ namespace JetBrains.TeamCity.NUnitLauncher
     protected override TestRunResult ProcessTestResult(TestResult result)
     {
       LOG.DebugFormat("TestFinished: ResultState:{0}, RunState:{1}, FailureSite:{2}, message:{3}, stacktrace:{4}, name:{5}, description:{6}",
-                      result.ResultState, result.RunState, result.FailureSite, result.Message, result.StackTrace, 
+                      result.ResultState, result.Test.RunState, result.FailureSite, result.Message, result.StackTrace, 
                       result.Name, result.Description);
 
-      switch (result.RunState)
+      switch (result.Test.RunState)
       {
         case RunState.NotRunnable:
         case RunState.Skipped:
         case RunState.Ignored:
-          return result.ResultState == ResultState.Success ? TestRunResult.Ignored : TestRunResult.Error;
+          return result.ResultState == ResultState.Success || result.ResultState == ResultState.Ignored ? TestRunResult.Ignored : TestRunResult.Error;
       }
 
       switch (result.ResultState)
@@ -54,8 +54,6 @@ namespace JetBrains.TeamCity.NUnitLauncher
           return "SetUp method failed. ";
         case FailureSite.TearDown:
           return "TearDown method failed. ";
-        case FailureSite.Invoke:
-          return "Unknown error occoured. ";
         case FailureSite.Child:
           return "Test(s) failed. ";
         default: return String.Empty;
@@ -74,7 +72,7 @@ namespace JetBrains.TeamCity.NUnitLauncher
       base.TestStarted(testName.FullName);
     }
 
-    public void TestFinished(TestCaseResult result)
+    public void TestFinished(TestResult result)
     {
       base.TestFinished(result);
     }
@@ -84,7 +82,7 @@ namespace JetBrains.TeamCity.NUnitLauncher
       base.SuiteStarted(testName.FullName);
     }
 
-    public void SuiteFinished(TestSuiteResult result)
+    public void SuiteFinished(TestResult result)
     {
       SuiteFinished(result.Test.TestName.FullName, result);
     }
