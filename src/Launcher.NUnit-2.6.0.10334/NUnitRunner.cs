@@ -80,10 +80,9 @@ namespace JetBrains.TeamCity.NUnitLauncher
         : new TestResult(firstSuiteResult.Test);
       foreach (var result in results)
       {
-        var suite = result;
-        if (suite.HasResults)
+        if (result.HasResults)
         {
-          foreach (TestResult suiteResult in suite.Results)
+          foreach (TestResult suiteResult in result.Results)
             rootSuite.AddResult(suiteResult);            
         }
         else
@@ -249,9 +248,7 @@ namespace JetBrains.TeamCity.NUnitLauncher
     {
       if (NUnit.Core.CoreExtensions.Host.AddinRegistry == null)
       {
-        var _serviceManager = ServiceManager.Services;
-
-        _serviceManager.AddService(new AddinRegistry());
+        ServiceManager.Services.AddService(new AddinRegistry());
 
         AppDomain.CurrentDomain.SetData("AddinRegistry", Services.AddinRegistry);
       }
