@@ -24,9 +24,9 @@ namespace JetBrains.TeamCity.NUnitLauncher
     private static readonly ILog LOG = LogManager.GetLogger(typeof(Formatter));
     private readonly ITextMessage myTextMessage;
     
-    public Formatter(ITextMessage myTextMessage)
+    public Formatter(ITextMessage textMessage)
     {
-      this.myTextMessage = myTextMessage;
+      myTextMessage = textMessage;
     }
 
     public void FormatResult(NUnitTestArguments testElement, TestResult result, NUnitFormatter[] formatters)
@@ -110,7 +110,7 @@ namespace JetBrains.TeamCity.NUnitLauncher
       }
       else
       {
-        //copy all content exceptfirs xml tag
+        //copy all content except first xml tag
         LOG.DebugFormat("Format xml to message");
         using (StreamReader reader = new StreamReader(xmlResultFile))
         {

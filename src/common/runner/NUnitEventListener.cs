@@ -13,7 +13,7 @@ namespace JetBrains.TeamCity.NUnitLauncher
   {
     private static readonly ILog LOG = LogManagerHelper.GetCurrentClassLogger();
 
-    public NUnitEventListener(ITestMessage myLogger, ITextMessage myMessage, ITestListener[] myExtra): base(myLogger, myMessage, myExtra)
+    public NUnitEventListener(ITestMessage logger, ITextMessage message, ITestListener[] extra): base(logger, message, extra)
     {
     }
 
